@@ -15,6 +15,6 @@ namespace NewsLib
 
         public string[] SubCodes { get; set; }
 
-        public ShZdServerClient RawClient { get; set; }
+        public TelnoRioServerClient RawClient { get; set; }
     }
 }

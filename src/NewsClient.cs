@@ -110,21 +110,21 @@ namespace NewsLib
         protected bool IsConnect = false;
         protected bool IsLogin = false;
 
-        private Action<List<IPONews>> onIPONewsArrived = (iponews) => { };
+        private Action<List<IPONewsModel>> onIPONewsArrived = (iponews) => { };
         /// <summary>
         /// 首发新股消息到达
         /// </summary>
-        public event Action<List<IPONews>> OnIPONewsArrived
+        public event Action<List<IPONewsModel>> OnIPONewsArrived
         {
             add { onIPONewsArrived += value; }
             remove { onIPONewsArrived -= value; }
         }
 
-        private Action<List<HKStockNews>> onStockNewsArrived = (hknews) => { };
+        private Action<List<StockNewsModel>> onStockNewsArrived = (hknews) => { };
         /// <summary>
         /// 港股消息到达
         /// </summary>
-        public event Action<List<HKStockNews>> OnStockNewsArrived
+        public event Action<List<StockNewsModel>> OnStockNewsArrived
         {
             add { onStockNewsArrived += value; }
             remove { onStockNewsArrived -= value; }
@@ -197,13 +197,13 @@ namespace NewsLib
                 // Items in a batch are separated by "[@@]". The list is built before the event
                 // fires, so one bad item throws here and no event is raised for the batch.
                 var splits = obj.infoT.Split(new[] { "[@@]" }, StringSplitOptions.None);
-                var iponews = splits.Select(str => new IPONews(str)).ToList();
+                var iponews = splits.Select(str => new IPONewsModel(str)).ToList();
                 onIPONewsArrived(iponews);
             }
             if (obj.code == "HKStock")
             {
                 var splits = obj.infoT.Split(new[] { "[@@]" }, StringSplitOptions.None);
-                var hknews = splits.Select(str => new HKStockNews(str)).ToList();
+                var hknews = splits.Select(str => new StockNewsModel(str)).ToList();
                 onStockNewsArrived(hknews);
             }
         }

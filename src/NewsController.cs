@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
 using CommonClassLib;
+using Log = CommonClassLib.Log;
 using NewsLib.Common;
 using NewsLib.Provider;
 

@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Text;
 using NewsLib.Common;
+using NewsLib.Utils;
 
 namespace NewsLib.Provider
 {
