@@ -196,13 +196,13 @@ namespace NewsLib
             {
                 // Items in a batch are separated by "[@@]". The list is built before the event
                 // fires, so one bad item throws here and no event is raised for the batch.
-                var splits = obj.infoT.Split(new[] { "[@@]" }, StringSplitOptions.None);
+                var splits = obj.infoT.Split(new[] { "[@@]" }, StringSplitOptions.RemoveEmptyEntries);
                 var iponews = splits.Select(str => new IPONewsModel(str)).ToList();
                 onIPONewsArrived(iponews);
             }
             if (obj.code == "HKStock")
             {
-                var splits = obj.infoT.Split(new[] { "[@@]" }, StringSplitOptions.None);
+                var splits = obj.infoT.Split(new[] { "[@@]" }, StringSplitOptions.RemoveEmptyEntries);
                 var hknews = splits.Select(str => new StockNewsModel(str)).ToList();
                 onStockNewsArrived(hknews);
             }

@@ -116,10 +116,10 @@ namespace NewsLib.Provider
 
         public override List<NewsBase> QueryWithReturn(string filter)
         {
-            // Only the first comma-separated field is used; a non-numeric value throws, and counts
-            // outside 1..100 become 100.
+            // Only the second comma-separated field, the count, is used; a non-numeric value throws,
+            // and counts outside 1..100 become 100.
             var f = filter.Split(',');
-            var cnt = int.Parse(f[0]);
+            var cnt = int.Parse(f[1]);
             if (cnt > 100 || cnt < 1) cnt = 100;
             lock(Buffer)
             {

@@ -176,7 +176,7 @@ namespace NewsLib.Provider
                 return res;
             // The service is asked for items before the oldest local hit; with no hits the
             // caller's ID is reused.
-            string qBeforeID = realNums == 0 ? beforeIDStr : res[0].ID;
+            string qBeforeID = realNums == 0 ? beforeIDStr : res[realNums - 1].ID;
             int leftNums = num - realNums;//不够的数目
             // With a time filter a full page of 100 is fetched, since the service pages by ID and
             // time is filtered afterwards.

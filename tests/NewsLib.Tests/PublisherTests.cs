@@ -65,12 +65,24 @@ namespace NewsLib.Tests
             {
                 var client = Loopback.LoggedInClient(port, "bob");
                 var stockAnswers = new BlockingCollection<List<StockNewsModel>>();
+                var ipoAnswers = new BlockingCollection<List<IPONewsModel>>();
                 client.OnStockNewsArrived += stockAnswers.Add;
+                client.OnIPONewsArrived += ipoAnswers.Add;
                 List<StockNewsModel> news;
+                List<IPONewsModel> listings;
 
                 client.QueryHKStock("NOW", 2);
                 Assert.True(stockAnswers.TryTake(out news, 10000));
                 Assert.Equal(new[] { Loopback.NewsId("NOW", 3), Loopback.NewsId("NOW", 2) }, news.Select(n => n.ID));
+
+                client.QueryHKStock("IPO", 5);
+                Assert.True(ipoAnswers.TryTake(out listings, 10000));
+                Assert.Equal(new[] { "02501", "08166" }, listings.Select(n => n.Content.Substring(n.Content.IndexOf("<Code>") + 6, 5)));
+
+                // Nothing held in RUM and the feed is down: the answer is an empty list.
+                client.QueryHKStock("RUM", 5);
+                Assert.True(stockAnswers.TryTake(out news, 10000));
+                Assert.Empty(news);
 
                 Assert.Throws<ArgumentException>(() => client.QueryHKStock("XX", 1));
                 Assert.Throws<ArgumentException>(() => client.QueryHKStock("NOW", 0));
