@@ -6,6 +6,7 @@ using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading;
+using NewsLib.Provider;
 using Xunit;
 
 // NewsController is static, so tests run one at a time.
@@ -77,6 +78,28 @@ namespace NewsLib.Tests
         {
             File.WriteAllText(feedDir + "news.xml", "<NewsItems>" + string.Concat(news) + "</NewsItems>");
             File.WriteAllText(feedDir + "ipo.xml", "<IPOs>" + string.Concat(ipos) + "</IPOs>");
+        }
+
+        /// <summary>
+        /// Registers both providers on the feed at url and starts a publisher on a free port.
+        /// </summary>
+        public static TcpPublisher StartNews(string url, string dataDir, out HK_StockNews stockNews, out HK_IPO ipo, out int port)
+        {
+            stockNews = new HK_StockNews(url + "news", dataDir);
+            ipo = new HK_IPO(url + "ipo", dataDir);
+            NewsController.RegisterProvider(stockNews);
+            NewsController.RegisterProvider(ipo);
+            port = FreePort();
+            var publisher = new TcpPublisher("127.0.0.1", port);
+            publisher.Start();
+            return publisher;
+        }
+
+        public static void StopNews(TcpPublisher publisher, HK_StockNews stockNews, HK_IPO ipo)
+        {
+            NewsController.UnRegisterProvider(stockNews);
+            NewsController.UnRegisterProvider(ipo);
+            publisher.Stop();
         }
 
         /// <summary>

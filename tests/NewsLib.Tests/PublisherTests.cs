@@ -52,15 +52,11 @@ namespace NewsLib.Tests
             string dataDir = Loopback.DataDir();
             File.WriteAllLines(dataDir + "HKStock.db", new[] { 1, 2, 3 }.Select(n => Loopback.NewsId("NOW", n) + "@@@" + Loopback.News("NOW", n)));
             File.WriteAllLines(dataDir + "IPO.db", new[] { "ipo1@@@" + Loopback.Ipo("a", "02501", "2025-06-18"), "ipo2@@@" + Loopback.Ipo("b", "08166", "2030-05-12") });
+            HK_StockNews stockNews;
+            HK_IPO ipo;
+            int port;
             // No feed answers on this port.
-            string downUrl = "http://127.0.0.1:" + Loopback.FreePort() + "/";
-            var stockNews = new HK_StockNews(downUrl + "news", dataDir);
-            var ipo = new HK_IPO(downUrl + "ipo", dataDir);
-            NewsController.RegisterProvider(stockNews);
-            NewsController.RegisterProvider(ipo);
-            int port = Loopback.FreePort();
-            var publisher = new TcpPublisher("127.0.0.1", port);
-            publisher.Start();
+            TcpPublisher publisher = Loopback.StartNews("http://127.0.0.1:" + Loopback.FreePort() + "/", dataDir, out stockNews, out ipo, out port);
             try
             {
                 var client = Loopback.LoggedInClient(port, "bob");
@@ -89,9 +85,7 @@ namespace NewsLib.Tests
             }
             finally
             {
-                NewsController.UnRegisterProvider(stockNews);
-                NewsController.UnRegisterProvider(ipo);
-                publisher.Stop();
+                Loopback.StopNews(publisher, stockNews, ipo);
             }
         }
     }
