@@ -80,7 +80,7 @@ namespace CommonClassLib
             catch (Exception ex)
             {
                 // Also lands here before the first connect, while there is no stream.
-                OnError(sender, SocketOperation.Send, ErrorCode(ex));
+                OnError(sender, SocketOperation.Send, Framing.ErrorCode(ex));
                 return false;
             }
         }
@@ -106,7 +106,7 @@ namespace CommonClassLib
             }
             catch (Exception ex) when (ex is IOException || ex is ObjectDisposedException)
             {
-                OnError(sender, SocketOperation.Receive, ErrorCode(ex));
+                OnError(sender, SocketOperation.Receive, Framing.ErrorCode(ex));
             }
             current.Socket.Dispose();
             ScheduleReconnect();
@@ -116,12 +116,6 @@ namespace CommonClassLib
         {
             if (reconnectFlag)
                 Task.Delay(ReconnectPause).ContinueWith(t => ReConnect());
-        }
-
-        private static int ErrorCode(Exception ex)
-        {
-            var socketError = (ex as SocketException) ?? (ex.InnerException as SocketException);
-            return socketError == null ? 0 : (int)socketError.SocketErrorCode;
         }
     }
 }

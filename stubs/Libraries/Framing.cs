@@ -3,6 +3,7 @@
 using System;
 using System.Buffers.Binary;
 using System.IO;
+using System.Net.Sockets;
 using System.Text;
 
 namespace CommonClassLib
@@ -32,6 +33,15 @@ namespace CommonClassLib
             byte[] body = new byte[BinaryPrimitives.ReadInt32BigEndian(header)];
             stream.ReadExactly(body);
             return Encoding.UTF8.GetString(body);
+        }
+
+        /// <summary>
+        /// The socket's error code behind a failed send or receive, or 0.
+        /// </summary>
+        public static int ErrorCode(Exception ex)
+        {
+            var socketError = (ex as SocketException) ?? (ex.InnerException as SocketException);
+            return socketError == null ? 0 : (int)socketError.SocketErrorCode;
         }
     }
 }

@@ -94,7 +94,7 @@ namespace FilterCommom
             }
             catch (Exception ex) when (ex is IOException || ex is ObjectDisposedException)
             {
-                OnError(client.ConnId, SocketOperation.Send, 0);
+                OnError(client.ConnId, SocketOperation.Send, Framing.ErrorCode(ex));
                 return false;
             }
         }
@@ -157,8 +157,7 @@ namespace FilterCommom
             }
             catch (IOException ex)
             {
-                var socketError = ex.InnerException as SocketException;
-                OnError(client.ConnId, SocketOperation.Receive, socketError == null ? 0 : (int)socketError.SocketErrorCode);
+                OnError(client.ConnId, SocketOperation.Receive, Framing.ErrorCode(ex));
             }
             lock (connections)
             {
