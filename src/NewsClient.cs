@@ -190,6 +190,8 @@ namespace NewsLib
                     IsLogin = true;
 
                 }
+                else
+                    IsLogin = false;
                 onLoginResultArrived(IsLogin, "登录" + (IsLogin ? "成功" : "失败") + "。");
             }
             if (obj.code == "IPO")

@@ -69,23 +69,32 @@ namespace NewsLib
                     Log.LogManagement.Log("provider", "loop started. providers:{0}", new string[] { list.Count.ToString() });
                     list.ForEach(p =>
                     {
-                        var newses = p.GetRecently();
-                        if (newses.Count > 0)
+                        // A provider that throws is logged and skipped for this pass, so the
+                        // loop goes on polling the others.
+                        try
                         {
-                            // Listeners get the items still marked fresh; the Save below clears
-                            // that mark, so each item is announced only once.
-                            OnNewsArrived.Invoke(p.Key, newses);
-                            Log.LogManagement.Log("provider", "{0} notifyed.", new string[] { p.Key });
+                            var newses = p.GetRecently();
+                            if (newses.Count > 0)
+                            {
+                                // Listeners get the items still marked fresh; the Save below clears
+                                // that mark, so each item is announced only once.
+                                OnNewsArrived.Invoke(p.Key, newses);
+                                Log.LogManagement.Log("provider", "{0} notifyed.", new string[] { p.Key });
+                            }
+                            // Save comes before DoQuery because responses arrive asynchronously and
+                            // add new fresh items, which must wait for the next pass to be announced.
+                            var num = p.Save();
+                            Log.LogManagement.Log("provider", "{0} saved {1} to db.", new string[] { p.Key, num.ToString() });
+                            p.DoQuery();
+                            Log.LogManagement.Log("provider", "{0} requested.", new string[] { p.Key });
+                            // Status reflects the last response handled, which may belong to the
+                            // previous round of requests.
+                            OnProviderBeat.Invoke(p,p.Status);
                         }
-                        // Save comes before DoQuery because responses arrive asynchronously and
-                        // add new fresh items, which must wait for the next pass to be announced.
-                        var num = p.Save();
-                        Log.LogManagement.Log("provider", "{0} saved {1} to db.", new string[] { p.Key, num.ToString() });
-                        p.DoQuery();
-                        Log.LogManagement.Log("provider", "{0} requested.", new string[] { p.Key });
-                        // Status reflects the last response handled, which may belong to the
-                        // previous round of requests.
-                        OnProviderBeat.Invoke(p,p.Status);
+                        catch (Exception ex)
+                        {
+                            Log.LogManagement.Log("provider", Log.Level.Error, "{0} failed: {1}", new string[] { p.Key, ex.ToString() });
+                        }
                     });
                     Thread.Sleep(Interval);
                 }

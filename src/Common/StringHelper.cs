@@ -46,7 +46,7 @@ namespace NewsLib.Common
         {
             // UTF-8 bytes are used, so equal strings always give equal hashes.
             byte[] content = Encoding.UTF8.GetBytes(str);
-            MD5 md5 = new MD5CryptoServiceProvider();
+            using MD5 md5 = new MD5CryptoServiceProvider();
             byte[] sresult = md5.ComputeHash(content);
             return string.Join("", sresult.Select(funcSelect).ToArray());
         }

@@ -192,10 +192,11 @@ namespace NewsLib.Provider
             // not added twice.
             List<StockNewsModel> newList = ToBuffer(resp);
             Save();
+            // Fetched items are older than the local hits, so they follow them.
             if (hasTimeFilter)
-                res.InsertRange(0, newList.OrderByDescending(n => n.Time).Take(leftNums));
+                res.AddRange(newList.Where(n => n.Time <= beforeTime).OrderByDescending(n => n.Time).Take(leftNums));
             else
-                res.InsertRange(0, newList);
+                res.AddRange(newList);
             return res;
         }
     }

@@ -81,8 +81,7 @@ namespace NewsLib.Provider
 
         public virtual int Restore()
         {
-            // With no db path this is a no-op; Save still appends, though, to a file named from
-            // Key alone.
+            // With no db path this is a no-op, and Save writes nothing.
             if (!IsLocalSave) return 0;
 
             // LocalDBPath is joined directly to the key, so it needs its own trailing separator:
@@ -124,12 +123,13 @@ namespace NewsLib.Provider
                 // long as IsFresh is cleared afterwards.
                 list = Buffer.Where(n => n.IsFresh).ToList();
                 var dbpath = LocalDBPath + Key + ".db";
-                if (list.Count > 0)
+                if (list.Count > 0 && IsLocalSave)
                     File.AppendAllLines(dbpath, list.Select(n => n.ToString()));
+                // Flags are cleared under the lock, after the write, so an overlapping Save cannot
+                // append the same items again; if the append throws, they stay fresh and are tried
+                // again.
+                list.ForEach(n => n.IsFresh = false);
             }
-            // Flags are cleared outside the lock, after the write; if the append throws, they stay
-            // fresh and are tried again.
-            list.ForEach(n => n.IsFresh = false);
             var num = list.Count();
             return num;
         }

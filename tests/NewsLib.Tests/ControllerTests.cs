@@ -55,7 +55,7 @@ namespace NewsLib.Tests
 
                 // With the feed down the beat says false and the provider logs the error.
                 feed.Stop();
-                int logged = File.ReadAllLines(Path.Combine("log", "HKStock.log")).Length;
+                int logged = File.Exists(Path.Combine("log", "HKStock.log")) ? File.ReadAllLines(Path.Combine("log", "HKStock.log")).Length : 0;
                 passes = beats.Count;
                 Assert.True(Loopback.WaitUntil(() => beats.Skip(passes).Contains("HKStock False"), 30));
                 Assert.Contains(File.ReadAllLines(Path.Combine("log", "HKStock.log")).Skip(logged), line => line.Contains("[Error]") || line.Contains("[ERROR]"));
@@ -64,6 +64,40 @@ namespace NewsLib.Tests
             {
                 NewsController.OnProviderBeat -= onBeat;
                 Loopback.StopNews(publisher, stockNews, ipo);
+            }
+        }
+
+        [Fact]
+        public void APassGoesOnPollingWhenAProviderFailsToSave()
+        {
+            string feedDir = Loopback.DataDir();
+            string dataDir = Loopback.DataDir();
+            // IPO.db is a folder, so every save of the IPO provider throws.
+            Directory.CreateDirectory(dataDir + "IPO.db");
+            var beats = new ConcurrentQueue<string>();
+            Action<IProvider, bool> onBeat = (provider, status) => beats.Enqueue(provider.Key);
+            NewsController.OnProviderBeat += onBeat;
+            string url;
+            HK_StockNews stockNews;
+            HK_IPO ipo;
+            int port;
+            using (HttpListener feed = Loopback.StartFeed(feedDir, new[] { Loopback.News("NOW", 1) }, new[] { Loopback.Ipo("a", "02501", "2025-06-18") }, out url))
+            {
+                TcpPublisher publisher = Loopback.StartNews(url, dataDir, out stockNews, out ipo, out port);
+                try
+                {
+                    NewsController.Start();
+                    Assert.True(Loopback.WaitUntil(() => File.Exists(dataDir + "HKStock.db") && ipo.GetRecently().Count == 1, 30));
+                    int passes = beats.Count(b => b == "HKStock");
+                    Assert.True(Loopback.WaitUntil(() => beats.Count(b => b == "HKStock") >= passes + 2, 30));
+                    Assert.Single(ipo.GetRecently());
+                }
+                finally
+                {
+                    NewsController.OnProviderBeat -= onBeat;
+                    Directory.Delete(dataDir + "IPO.db");
+                    Loopback.StopNews(publisher, stockNews, ipo);
+                }
             }
         }
     }

@@ -111,7 +111,7 @@ namespace NewsLib.Tests
                 try
                 {
                     var page = NewsController.GetProviderNews("HKStock", "NOW,5");
-                    Assert.Equal(new[] { 6, 7, 8, 9, 10 }, page.Select(n => (int)(((StockNewsModel)n).ID_Long % 10000)).OrderBy(n => n));
+                    Assert.Equal(new[] { 10, 9, 8, 7, 6 }, page.Select(n => (int)(((StockNewsModel)n).ID_Long % 10000)));
                     Assert.Equal(5, File.ReadAllLines(dataDir + "HKStock.db").Length);
 
                     // Held items before an ID, or at or before a time.
@@ -119,6 +119,9 @@ namespace NewsLib.Tests
                         NewsController.GetProviderNews("HKStock", "NOW,2," + Loopback.NewsId("NOW", 9)).Select(n => n.ID));
                     Assert.Equal(new[] { Loopback.NewsId("NOW", 7), Loopback.NewsId("NOW", 6) },
                         NewsController.GetProviderNews("HKStock", "NOW,2,,2026-12-01 00:07:00").Select(n => n.ID));
+                    // None held: the feed's newest page is fetched, and only its items at or before the time count.
+                    Assert.Equal(new[] { Loopback.NewsId("RUM", 30), Loopback.NewsId("RUM", 29) },
+                        NewsController.GetProviderNews("HKStock", "RUM,2,,2026-12-01 00:30:00").Select(n => n.ID));
 
                     Assert.Equal(100, NewsController.GetProviderNews("HKStock", "RUM,150").Count);
                 }
