@@ -55,10 +55,11 @@ namespace NewsLib.Tests
 
                 // With the feed down the beat says false and the provider logs the error.
                 feed.Stop();
-                int logged = File.Exists(Path.Combine("log", "HKStock.log")) ? File.ReadAllLines(Path.Combine("log", "HKStock.log")).Length : 0;
+                string log = Path.Combine("log", "HKStock.log");
+                int logged = File.Exists(log) ? File.ReadAllLines(log).Length : 0;
                 passes = beats.Count;
                 Assert.True(Loopback.WaitUntil(() => beats.Skip(passes).Contains("HKStock False"), 30));
-                Assert.Contains(File.ReadAllLines(Path.Combine("log", "HKStock.log")).Skip(logged), line => line.Contains("[Error]") || line.Contains("[ERROR]"));
+                Assert.Contains(File.ReadAllLines(log).Skip(logged), line => line.Contains("[Error]") || line.Contains("[ERROR]"));
             }
             finally
             {
