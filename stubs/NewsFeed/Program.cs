@@ -37,11 +37,23 @@ namespace NewsFeed
                     {
                         context = listener.GetContext();
                     }
-                    catch (HttpListenerException)
+                    catch (Exception)
                     {
+                        // Stopped or closed.
                         return;
                     }
-                    ThreadPool.QueueUserWorkItem(c => Serve(context, dataDir));
+                    ThreadPool.QueueUserWorkItem(c =>
+                    {
+                        // A request that meets the listener's stop, or a data file half rewritten, fails alone.
+                        try
+                        {
+                            Serve(context, dataDir);
+                        }
+                        catch (Exception)
+                        {
+                            context.Response.Abort();
+                        }
+                    });
                 }
             }) { IsBackground = true }.Start();
             return listener;
