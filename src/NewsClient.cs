@@ -21,7 +21,7 @@ namespace NewsLib
             {
             }
 
-            private Action<NetInfo> onReceiveMessage = insert => { };
+            private Action<NetInfo> onReceiveMessage = info => { };
             public event Action<NetInfo> OnReceiveMessage
             {
                 add { onReceiveMessage += value; }

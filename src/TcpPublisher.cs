@@ -91,14 +91,14 @@ namespace NewsLib
 
                     break;
                 case "QUERY":
-                    ClientModel cProvider = null;
+                    ClientModel queryClient = null;
                     lock (ClientsBuffer)
-                        cProvider = ClientsBuffer.Values.FirstOrDefault(c => c.ClientID == client.ConnId.ToInt32());
-                    if (cProvider != null)
+                        queryClient = ClientsBuffer.Values.FirstOrDefault(c => c.ClientID == client.ConnId.ToInt32());
+                    if (queryClient != null)
                     {
                         string provider = requestInfo.infoT.Contains("IPO") ? "IPO" : "HKStock";
                         List<NewsBase> news = NewsController.GetProviderNews(provider, requestInfo.infoT);
-                        SendNews(cProvider, provider, news.ToArray());
+                        SendNews(queryClient, provider, news.ToArray());
                         return;
                     }
                     break;
@@ -210,24 +210,24 @@ namespace NewsLib
 
                 add
                 {
-                    Action<TelnoRioServerClient, string> vk, tmp;
+                    Action<TelnoRioServerClient, string> current, original;
                     do
                     {
-                        vk = clientRequested;
-                        var newValue = (Action<TelnoRioServerClient, string>)Delegate.Combine(vk, value);
-                        tmp = System.Threading.Interlocked.CompareExchange(ref clientRequested, newValue, vk);
-                    } while (vk != tmp);
+                        current = clientRequested;
+                        var newValue = (Action<TelnoRioServerClient, string>)Delegate.Combine(current, value);
+                        original = System.Threading.Interlocked.CompareExchange(ref clientRequested, newValue, current);
+                    } while (current != original);
                 }
                 remove
                 {
-                    Action<TelnoRioServerClient, string> vk, tmp;
+                    Action<TelnoRioServerClient, string> current, original;
 
                     do
                     {
-                        vk = clientRequested;
-                        var newValue = (Action<TelnoRioServerClient, string>)Delegate.Remove(vk, value);
-                        tmp = System.Threading.Interlocked.CompareExchange(ref clientRequested, newValue, vk);
-                    } while (vk != tmp);
+                        current = clientRequested;
+                        var newValue = (Action<TelnoRioServerClient, string>)Delegate.Remove(current, value);
+                        original = System.Threading.Interlocked.CompareExchange(ref clientRequested, newValue, current);
+                    } while (current != original);
                 }
             }
 
@@ -235,23 +235,23 @@ namespace NewsLib
             {
                 add
                 {
-                    Action<int> vk, tmp;
+                    Action<int> current, original;
                     do
                     {
-                        vk = clientClosed;
-                        var newValue = (Action<int>)Delegate.Combine(vk, value);
-                        tmp = System.Threading.Interlocked.CompareExchange(ref clientClosed, newValue, vk);
-                    } while (vk != tmp);
+                        current = clientClosed;
+                        var newValue = (Action<int>)Delegate.Combine(current, value);
+                        original = System.Threading.Interlocked.CompareExchange(ref clientClosed, newValue, current);
+                    } while (current != original);
                 }
                 remove
                 {
-                    Action<int> vk, tmp;
+                    Action<int> current, original;
                     do
                     {
-                        vk = clientClosed;
-                        var newValue = (Action<int>)Delegate.Remove(vk, value);
-                        tmp = System.Threading.Interlocked.CompareExchange(ref clientClosed, newValue, vk);
-                    } while (vk != tmp);
+                        current = clientClosed;
+                        var newValue = (Action<int>)Delegate.Remove(current, value);
+                        original = System.Threading.Interlocked.CompareExchange(ref clientClosed, newValue, current);
+                    } while (current != original);
                 }
             }
 

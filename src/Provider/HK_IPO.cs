@@ -52,9 +52,9 @@ namespace NewsLib.Provider
             {
                 // The restored buffer order is kept, while the two lists are sorted newest listing
                 // first.
-                var iris = Buffer.Select(n => (IPONewsModel)n).OrderByDescending(o => o.ListingTime);
-                UpComing = iris.Where(i => i.IsUpComing).ToList();
-                Listed = iris.Where(i => !i.IsUpComing).ToList();
+                var ipoNews = Buffer.Select(n => (IPONewsModel)n).OrderByDescending(o => o.ListingTime);
+                UpComing = ipoNews.Where(i => i.IsUpComing).ToList();
+                Listed = ipoNews.Where(i => !i.IsUpComing).ToList();
             }
             return num;
         }
@@ -89,8 +89,8 @@ namespace NewsLib.Provider
             doc.LoadXml(data);
 
             var nodes = doc.GetElementsByTagName("IPO");
-            var list = new List<IPONewsModel>();
-            var listing = new List<IPONewsModel>();
+            var listed = new List<IPONewsModel>();
+            var upComing = new List<IPONewsModel>();
             for (var i = 0; i < nodes.Count; i++)
             {
                 var node = nodes[i];
@@ -100,17 +100,17 @@ namespace NewsLib.Provider
                 // entries to Buffer.
                 if (UpComing.Any(n => n.ID == model.ID)) continue;
                 if (Listed.Any(n => n.ID == model.ID)) continue;
-                if (model.IsUpComing) listing.Add(model); else list.Add(model);
+                if (model.IsUpComing) upComing.Add(model); else listed.Add(model);
                 
             }
             lock (Buffer)
             {
-                Buffer.InsertRange(0, list);
+                Buffer.InsertRange(0, listed);
                 // Both inserts go at index 0, so the buffer's front holds upcoming items, then
                 // listed ones, then older data; Take in QueryWithReturn reads from this front.
-                Buffer.InsertRange(0, listing);
-                UpComing.InsertRange(0, listing);
-                Listed.InsertRange(0, list);
+                Buffer.InsertRange(0, upComing);
+                UpComing.InsertRange(0, upComing);
+                Listed.InsertRange(0, listed);
             }
         }
 

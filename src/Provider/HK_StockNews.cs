@@ -122,7 +122,7 @@ namespace NewsLib.Provider
             {
                 // Last() is the highest ID, because SortedList orders by key; that ID is the
                 // anchor for the next AFTER poll.
-                _latestIDs = CategoryBuffer.ToDictionary(k => k.Key, ng => ng.Value.Last().Value.ID);
+                _latestIDs = CategoryBuffer.ToDictionary(k => k.Key, k => k.Value.Last().Value.ID);
             }
 
             string[] paramValues = new string[] { "DAIF", "AAFN", "2", "", "", "", "100", "1", "chn", "utf8" };

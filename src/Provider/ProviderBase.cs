@@ -91,14 +91,14 @@ namespace NewsLib.Provider
 
             var num = 0;
 
-            foreach (var lines in File.ReadLines(dbpath))
+            foreach (var line in File.ReadLines(dbpath))
             {
-                if (String.IsNullOrWhiteSpace(lines)) continue;
+                if (String.IsNullOrWhiteSpace(line)) continue;
                 // Each line holds an id and its content separated by "@@@"; a non-blank line
                 // lacking the separator throws, and anything after a second separator is dropped.
-                var content = lines.Split(new String[] { "@@@" }, StringSplitOptions.None);
-                var id = content[0];
-                var restoreContent = content[1];
+                var parts = line.Split(new String[] { "@@@" }, StringSplitOptions.None);
+                var id = parts[0];
+                var restoreContent = parts[1];
 
                 var model = CreateNewsModel(id, restoreContent);
                 // Restored items are added without the buffer lock, since restore runs before
