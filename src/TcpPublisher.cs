@@ -178,7 +178,7 @@ namespace NewsLib
         {
             //获取全部的客户端； 原机制是维护所有客户端相对于function组的关系，也就是function订阅与客户端的关系，但是系统启动时会需要大量的重建操作，
             //增大系统的负担，采纳此简单的订阅模式，订阅模式，所有的客户端都订阅所有的组；
-            List<ClientModel> clients = new List<ClientModel>();
+            List<ClientModel> clients;
             lock (ClientsBuffer)
                 clients = ClientsBuffer.Values.ToList();
 

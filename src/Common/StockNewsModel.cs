@@ -68,7 +68,6 @@ namespace NewsLib.Common
                 StringBuilder strb = new StringBuilder(idStr);
                 //清除时间“.”之前的字符
                 int indexDot = idStr.LastIndexOf('.') + 1;
-                int indexUnderLine = idStr.IndexOf('_') + 1;
                 strb.Remove(0, indexDot);
                 strb.Replace("_", "");
                 return long.Parse(strb.ToString());

@@ -38,11 +38,11 @@ namespace NewsLib.Provider
             this.BaseUrl = sourceUrl;
             this.HttpHelper = new Http();
             if (String.IsNullOrEmpty(dbPath))
-                this.IsLocalSave = (false);
+                this.IsLocalSave = false;
             else
             {
                 this.LocalDBPath = dbPath;
-                this.IsLocalSave = (true);
+                this.IsLocalSave = true;
             }
         }
 
@@ -130,8 +130,7 @@ namespace NewsLib.Provider
                 // again.
                 list.ForEach(n => n.IsFresh = false);
             }
-            var num = list.Count();
-            return num;
+            return list.Count;
         }
 
         public virtual List<NewsBase> GetRecently()
